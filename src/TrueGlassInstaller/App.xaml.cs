@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TrueGlassInstaller
+{
+    public partial class App : Application
+    {
+    }
+}
