@@ -77,7 +77,7 @@ namespace TechnologyInstaller.Tests
         }
 
         // Runs an installation as MainWindow does: Yes to the local copy, "THROW" actions fail
-        private List<TechnologyInstallationEventArgs> Install(byte[] localCopy, params Dependency[] dependencies)
+        private void Install(byte[] localCopy, params Dependency[] dependencies)
         {
             ManualResetEventSlim ended = new ManualResetEventSlim();
             TechnologyInstallation install = null;
@@ -103,7 +103,6 @@ namespace TechnologyInstaller.Tests
 
             install.BeginInstallation();
             Assert.True(ended.Wait(TimeSpan.FromSeconds(60)));
-            return events;
         }
 
         [Fact]
