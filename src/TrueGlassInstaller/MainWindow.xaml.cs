@@ -99,9 +99,7 @@ namespace TrueGlassInstaller
         /// </summary>
         private void SetPage(Pages page, double Delay = 0, double Duration = 0.5)
         {
-            Pages loc_Page = page;
-
-            switch (loc_Page)
+            switch (page)
             {
                 case Pages.Completed:
                     {
