@@ -77,7 +77,7 @@ namespace TrueGlassInstaller
             // start must be marshalled back to the UI thread through the Dispatcher.
             Task.Delay(1200).ContinueWith(t =>
             {
-                Dispatcher.Invoke(new Action(() =>
+                Dispatcher.Invoke(() =>
                 {
                     if (!passive)
                     {
@@ -89,7 +89,7 @@ namespace TrueGlassInstaller
                         // Start installation
                         tech_install.BeginInstallation();
                     }
-                }), System.Windows.Threading.DispatcherPriority.Normal);
+                }, System.Windows.Threading.DispatcherPriority.Normal);
             });
         }
 
