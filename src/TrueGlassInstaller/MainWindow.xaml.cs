@@ -247,7 +247,7 @@ namespace TrueGlassInstaller
                         case TechnologyInstallationEventArgs.TechnologyInstallationEventNature.Failed:
                             {
                                 MessageBox.Show(
-                                    $"An unexpected error occurred during installation.",
+                                    "An unexpected error occurred during installation.",
                                     $"{tech_install.GetTechnologyName()} Installation Error",
                                     MessageBoxButton.OK,
                                     MessageBoxImage.Error);
